@@ -43,8 +43,14 @@ namespace Oblador.Controls.Tests
 					Assert.Empty(Application.OpenForms.OfType<ProgressForm>());
 					main.Close();
 				};
-				Application.ThreadException += (sender, e) => { failure = e.Exception; main.Close(); };
-				Application.Run(main);
+				try
+				{
+					Application.Run(main);
+				}
+				catch (Exception e)
+				{
+					failure = e;
+				}
 				ended.Set();
 			});
 			Assert.True(ended.Wait(20000));
@@ -57,6 +63,8 @@ namespace Oblador.Controls.Tests
 			var work = new BlockingCollection<Action>();
 			new Thread(() =>
 			{
+				// An exception in the UI thread's handlers leaves Application.Run
+				Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
 				foreach (Action action in work.GetConsumingEnumerable())
 				{
 					action();
