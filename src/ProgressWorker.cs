@@ -122,6 +122,7 @@ namespace Oblador.Controls
 				// После завершения рабочего потока будет
 				// закрыта форма (метод OnRunWorkerCompleted())
 				// А здесь делаем уборку памяти
+				Pf.Dispose();
 				Pf = null;
 				UIContext = null;
 			}
@@ -147,14 +148,16 @@ namespace Oblador.Controls
 			{
 				// С помощью средств синхронизации
 				// выполняем доступ к потоку формы
+				// (the form is taken now: Pf may be cleared before the update runs)
+				ProgressForm pf = Pf;
 				UIContext.Post(delegate
 				{
-					Pf.Progress = e.ProgressPercentage;
+					pf.Progress = e.ProgressPercentage;
 					// Если передана строка с информацией,
 					if (e.UserState != null)
 					{
 						// покажем её пользователю
-						Pf.Label = e.UserState.ToString();
+						pf.Label = e.UserState.ToString();
 					}
 				}, null);
 			}
